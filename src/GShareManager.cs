@@ -87,7 +87,7 @@ namespace GShare.GUI
 				}
 				
 				iDBusService.SetAllowAnonymousLogin(iAllowAnonCheckBox.Active);
-				iDBusService.SetLogin(iUsernameEntry.Text, iPasswordEntry.Text);
+				iDBusService.SetLogin(iUsernameEntry.Text.Trim(), iPasswordEntry.Text);
 				
 				// The single "allow changes" checkbox sets both permission flags to the same
 				// value; ResetUIState reads them back with OR, so either flag being on shows as
@@ -123,7 +123,7 @@ namespace GShare.GUI
 		private bool ValidSettings()
 		{
 			// Username and password are checked only when anonymous access is off. The checks use
-			// trimmed copies, while Quit sends the raw entry text.
+			// trimmed copies, and Quit sends the trimmed username.
 			if (iAllowAnonCheckBox.Active == false)
 			{
 				string username = iUsernameEntry.Text.Trim();
